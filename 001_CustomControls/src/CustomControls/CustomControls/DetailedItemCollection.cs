@@ -1,0 +1,6 @@
+namespace CustomControls
+{
+    public class DetailedItemCollection : StateManagedCollection<DetailedItem>
+    {
+    }
+}
