@@ -154,6 +154,13 @@ namespace CustomControls
             base.RenderContents(writer);
         }
 
+        protected override void PrepareControlHierarchy()
+        {
+            Table table = (Table)Controls[0];
+            table.CopyBaseAttributes(this);
+            table.ApplyStyle(ControlStyle);
+        }
+
         protected override void CreateControlHierarchy(bool useDataSource)
         {
             #region Original Init
