@@ -28,5 +28,42 @@ namespace GroupGrid.Tests
 
             Assert.Equal(AllRowsGrouped, SiteFixture.Rows(page));
         }
+
+        [Fact]
+        public async Task RowClickShowsDetailsUnderTheRow()
+        {
+            var page = await _site.PostBack(await _site.Get("Default.aspx"), "gg_DR_index=2");
+
+            SiteFixture.AssertDetailsUnder(page, "2");
+        }
+
+        [Fact]
+        public async Task ApplyFilterKeepsMatchingRowsAndRemoveFilterShowsAll()
+        {
+            var page = await _site.Get("Default.aspx");
+
+            var chicago = await _site.PostBack(page, "gg_ApplyfilterValue", ("City_filter_2", "Chicago"));
+            Assert.Equal(new[] { "gg_HeaderR", "City : Chicago", "4", "5", "10", "gg_FilterRow" }, SiteFixture.Rows(chicago));
+
+            var tom95 = await _site.PostBack(page, "gg_ApplyfilterValue", ("Name_filter_1", "Tom"), ("OrderValue_filter_4", "95"));
+            Assert.Equal(new[] { "gg_HeaderR", "City : London", "2", "gg_FilterRow" }, SiteFixture.Rows(tom95));
+
+            var notConverted = await _site.PostBack(page, "gg_ApplyfilterValue", ("Id_filter_0", "abc"));
+            Assert.Equal(AllRowsGrouped, SiteFixture.Rows(notConverted));
+
+            var removed = await _site.PostBack(chicago, "gg_RemovefilterValue");
+            Assert.Equal(AllRowsGrouped, SiteFixture.Rows(removed));
+        }
+
+        [Fact]
+        public async Task FilterButtonsPostBackOnlyThroughTheGrid()
+        {
+            var page = await _site.Get("Default.aspx");
+
+            foreach (var button in page.QuerySelectorAll("input[type=submit]"))
+            {
+                Assert.EndsWith("return false;", button.GetAttribute("onclick"));
+            }
+        }
     }
 }

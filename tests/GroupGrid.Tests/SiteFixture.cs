@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
+using Xunit;
 
 namespace GroupGrid.Tests
 {
@@ -26,12 +27,15 @@ namespace GroupGrid.Tests
 
         public HttpClient Client { get; }
 
+        protected string SiteDir { get; }
+
         public SiteFixture() : this(SampleDir)
         {
         }
 
         protected SiteFixture(string siteDir)
         {
+            SiteDir = siteDir;
             var listeners = new[] { new TcpListener(IPAddress.Loopback, 0), new TcpListener(IPAddress.Loopback, 0) };
             var ports = listeners.Select(l => { l.Start(); return ((IPEndPoint)l.LocalEndpoint).Port; }).ToArray();
             foreach (var listener in listeners)
@@ -102,6 +106,16 @@ namespace GroupGrid.Tests
                 : row.ClassName).ToArray();
         }
 
+        // The details row must stand right under the row of the given Id and list the sample's orders.
+        public static void AssertDetailsUnder(IHtmlDocument page, string id)
+        {
+            var rows = Rows(page);
+            Assert.Equal("gg_detailTemplate", rows[Array.IndexOf(rows, id) + 1]);
+            var details = page.QuerySelector<IHtmlTableElement>(".gg_detailTemplate table").Rows;
+            Assert.Equal(new[] { "Order", "Product", "Date" }, details[0].Cells.Select(cell => cell.TextContent));
+            Assert.Equal(new[] { "2 P1", "3 P2", "4 P3" }, details.Skip(1).Select(row => row.Cells[0].TextContent + " " + row.Cells[1].TextContent));
+        }
+
         private async Task<IHtmlDocument> Parse(HttpResponseMessage response)
         {
             var html = await response.Content.ReadAsStringAsync();
@@ -112,7 +126,7 @@ namespace GroupGrid.Tests
             return new HtmlParser().ParseDocument(html);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Process.Start("kill", "-TERM " + _site.Id).WaitForExit();
             if (!_site.WaitForExit(10000))

@@ -163,6 +163,9 @@ namespace CustomControls
 
         protected override void CreateControlHierarchy(bool useDataSource)
         {
+            if (!useDataSource)
+                return;
+
             #region Original Init
             IEnumerable dataSource = base.GetData();
 
@@ -761,10 +764,10 @@ namespace CustomControls
             btns.ColumnSpan = _filters.Count;
             Button b1 = new Button();
             b1.Text = "Apply Filter";
-            b1.Attributes.Add("onclick", this.Page.ClientScript.GetPostBackEventReference(this, "gg_ApplyfilterValue"));
+            b1.Attributes.Add("onclick", this.Page.ClientScript.GetPostBackEventReference(this, "gg_ApplyfilterValue") + ";return false;");
             Button b2 = new Button();
             b2.Text = "Remove Filter";
-            b2.Attributes.Add("onclick", this.Page.ClientScript.GetPostBackEventReference(this, "gg_RemovefilterValue"));
+            b2.Attributes.Add("onclick", this.Page.ClientScript.GetPostBackEventReference(this, "gg_RemovefilterValue") + ";return false;");
             btns.Controls.Add(b1);
             btns.Controls.Add(b2);
             row3.Cells.Add(btns);
