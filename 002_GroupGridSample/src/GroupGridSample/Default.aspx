@@ -5,6 +5,7 @@
 <html>
 <head runat="server">
     <title>GroupGrid Sample</title>
+    <script type="text/javascript" src="groupGrid.js"></script>
 </head>
 <body>
     <form id="form1" runat="server">
