@@ -5,7 +5,7 @@ namespace GroupGrid.Tests
 {
     public class GroupGridTests : IClassFixture<SiteFixture>
     {
-        private static readonly string[] AllRowsGrouped =
+        public static readonly string[] AllRowsGrouped =
         {
             "gg_HeaderR",
             "City : London", "1", "2", "3", "8", "9",
@@ -50,6 +50,9 @@ namespace GroupGrid.Tests
 
             var notConverted = await _site.PostBack(page, "gg_ApplyfilterValue", ("Id_filter_0", "abc"));
             Assert.Equal(AllRowsGrouped, SiteFixture.Rows(notConverted));
+
+            var tooLarge = await _site.PostBack(page, "gg_ApplyfilterValue", ("Id_filter_0", "99999999999"));
+            Assert.Equal(AllRowsGrouped, SiteFixture.Rows(tooLarge));
 
             var removed = await _site.PostBack(chicago, "gg_RemovefilterValue");
             Assert.Equal(AllRowsGrouped, SiteFixture.Rows(removed));

@@ -107,7 +107,7 @@ namespace CustomControls
 
         protected override void OnPreRender(EventArgs e)
         {
-            Control table = this.Controls[0];
+            Control table = this.Controls.Count > 0 ? this.Controls[0] : new Table(); // a grid that was never bound has no table
             
             foreach(var item in table.Controls)
             {
@@ -156,6 +156,9 @@ namespace CustomControls
 
         protected override void PrepareControlHierarchy()
         {
+            if (Controls.Count == 0)
+                return;
+
             Table table = (Table)Controls[0];
             table.CopyBaseAttributes(this);
             table.ApplyStyle(ControlStyle);
@@ -163,11 +166,14 @@ namespace CustomControls
 
         protected override void CreateControlHierarchy(bool useDataSource)
         {
-            if (!useDataSource)
+            if (!useDataSource || DataSource == null)
+            {
+                Controls.Add(new Table()); // rows are built only from a data source
                 return;
+            }
 
             #region Original Init
-            IEnumerable dataSource = base.GetData();
+            IEnumerable dataSource = base.GetData() ?? (DataSource as IEnumerable); // GetData reads only a DataSourceID
 
             pagedDataSource = this.CreatePagedDataSource();
             pagedDataSource.DataSource = dataSource;
@@ -223,7 +229,7 @@ namespace CustomControls
                 ListItemType itemType = ListItemType.Separator;
                 foreach (var group in (IEnumerable)grouped)
                 {
-                    var key = group.GetType().GetProperty("Key").GetValue(group).ToString();
+                    var key = Convert.ToString(group.GetType().GetProperty("Key").GetValue(group));
                     CreateItem(dataSourceIndex, itemIndex, ListItemType.Separator, false, null, myCols, rows, pagedDataSource, true, key);
                     itemIndex++;
                     dataSourceIndex++;
@@ -255,11 +261,12 @@ namespace CustomControls
                     ApplyFilter();
                 }
 
+                pagedDataSource.DataSource = ((IEnumerable)_genericDataSource).Cast<object>().ToList();
                 int itemIndex = 0;
                 int dataSourceIndex = 0;
                 ListItemType itemType = ListItemType.Header;
 
-                foreach (var item in (IEnumerable)_genericDataSource)
+                foreach (var item in pagedDataSource)
                 {
                     ListItemType iType = ListItemType.Item;
                     if (itemType == ListItemType.Item) iType = ListItemType.AlternatingItem;
@@ -407,7 +414,7 @@ namespace CustomControls
                             }
                             else
                             {
-                                rowDataItem = ((IList)DataSource)[rowIndex];
+                                rowDataItem = pagedDataSource.Cast<object>().ElementAt(rowIndex);
                                 itemReference = ditem;
                                 break;
                             }
@@ -492,6 +499,8 @@ namespace CustomControls
                                     { } //ignore any invalid filter values.
                                     catch (FormatException)
                                     { }
+                                    catch (OverflowException)
+                                    { }
                                 }
                             }
                         }
@@ -542,7 +551,7 @@ namespace CustomControls
                         {
                             var td = new TableCell();
                             Object OdataItem = item.GetType().GetProperty(tdd.DataField).GetValue(item);
-                            td.Text = HttpUtility.HtmlEncode(OdataItem.ToString());
+                            td.Text = HttpUtility.HtmlEncode(Convert.ToString(OdataItem));
                             dataRow.Cells.Add(td);
                         }
 
@@ -562,7 +571,7 @@ namespace CustomControls
                         Object OdataItem = rowData.GetType().GetProperty(Titem.DataField).GetValue(rowData);
                         
                         var tdData = new TableCell();
-                        tdData.Text = HttpUtility.HtmlEncode(OdataItem.ToString());
+                        tdData.Text = HttpUtility.HtmlEncode(Convert.ToString(OdataItem));
 
                         titleRow.Cells.Add(tdTitle);
                         titleRow.Cells.Add(tdData);
@@ -596,7 +605,7 @@ namespace CustomControls
             {
                 _genericDataSource.GetType().GetMethod("Add").Invoke(_genericDataSource, new object[] { item });
             }
-            _genericParamObject = Activator.CreateInstance(Type.GetType(t));
+            _genericParamObject = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(Type.GetType(t)); // only its type is used
         }
 
         private void ApplyFilter()
