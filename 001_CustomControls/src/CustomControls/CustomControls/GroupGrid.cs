@@ -179,8 +179,7 @@ namespace CustomControls
             pagedDataSource.DataSource = dataSource;
            
             ArrayList columns = CreateColumnSet(pagedDataSource, useDataSource);
-            int s = columns.Count;
-            DataGridColumn[] myCols = new DataGridColumn[s];
+            DataGridColumn[] myCols = new DataGridColumn[columns.Count];
             columns.CopyTo(myCols,0);
 
             for (int i = 0; i < myCols.Length; i++)
@@ -429,8 +428,7 @@ namespace CustomControls
             }
             if (eventargument.StartsWith("gg_ApplyfilterValue"))
             {
-                var val = eventargument;
-                if (val.Length > 0 )
+                if (eventargument.Length > 0)
                 {
                     GetFilterValue();
                     this.DataBind();
@@ -536,9 +534,8 @@ namespace CustomControls
                     titleRow.CssClass = "gg_detailTableRow";
                     foreach (var item in _detailFields)
                     {
-                        DetailedItem Titem = item;
                         var td = new TableCell();
-                        td.Text = Titem.HeaderText != null ? Titem.HeaderText : Titem.DataField;
+                        td.Text = item.HeaderText != null ? item.HeaderText : item.DataField;
                         titleRow.Cells.Add(td);
                     }
 
@@ -563,12 +560,11 @@ namespace CustomControls
                     foreach (var item in _detailFields)
                     {
                         
-                        DetailedItem Titem = item;
                         TableRow titleRow = new TableRow();
                         var tdTitle = new TableCell();
-                        tdTitle.Text = Titem.HeaderText != null ? Titem.HeaderText : Titem.DataField;
+                        tdTitle.Text = item.HeaderText != null ? item.HeaderText : item.DataField;
                         
-                        Object OdataItem = rowData.GetType().GetProperty(Titem.DataField).GetValue(rowData);
+                        Object OdataItem = rowData.GetType().GetProperty(item.DataField).GetValue(rowData);
                         
                         var tdData = new TableCell();
                         tdData.Text = HttpUtility.HtmlEncode(Convert.ToString(OdataItem));
