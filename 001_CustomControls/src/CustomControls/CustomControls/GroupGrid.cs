@@ -286,24 +286,24 @@ namespace CustomControls
                     PagedDataSource pagedDataSource, bool isgroupHeader, string rowHeader ="")
         {
             int dataItemIndex = dataSourceIndex == -2 ? -1 : dataSourceIndex;
-            DataGridItem dataItem1 = CreateItem(itemIndex, dataItemIndex, itemType);
-            DataGridItemEventArgs e = new DataGridItemEventArgs(dataItem1);
+            DataGridItem gridItem = CreateItem(itemIndex, dataItemIndex, itemType);
+            DataGridItemEventArgs e = new DataGridItemEventArgs(gridItem);
             if (itemType != ListItemType.Pager && dataSourceIndex != -2)
             {
                 if (!isgroupHeader)
                 {
-                    base.InitializeItem(dataItem1, columns);
+                    base.InitializeItem(gridItem, columns);
                     if (dataBind)
                     {
-                        dataItem1.DataItem = dataItem;
+                        gridItem.DataItem = dataItem;
                     }
                     this.OnItemCreated(e);
-                    rows.Add(dataItem1);
+                    rows.Add(gridItem);
                     if (dataBind)
                     {
-                        dataItem1.DataBind();
+                        gridItem.DataBind();
                         this.OnItemDataBound(e);
-                        dataItem1.DataItem = null;
+                        gridItem.DataItem = null;
                     }
                 }
                 else
@@ -311,15 +311,15 @@ namespace CustomControls
                     var details = new TableCell();
                     details.ColumnSpan = columns.Length;
                     details.Text = _groupByColumn + " : " + HttpUtility.HtmlEncode(rowHeader);
-                    dataItem1.Cells.Add(details); // hate to do it this way              
-                    rows.Add(dataItem1);
+                    gridItem.Cells.Add(details); // hate to do it this way              
+                    rows.Add(gridItem);
                 }
             }
             else if (itemType == ListItemType.Pager)
             {
-                base.InitializePager(dataItem1, columns.Length, pagedDataSource);
+                base.InitializePager(gridItem, columns.Length, pagedDataSource);
                 this.OnItemCreated(e);
-                rows.Add(dataItem1);
+                rows.Add(gridItem);
             }
             else
             {
@@ -332,13 +332,13 @@ namespace CustomControls
                 filters.Style.Add("width", "100%");
                 details.Controls.Add(filters);
                
-                dataItem1.Cells.Add(details); 
+                gridItem.Cells.Add(details); 
                 int rowCount = rows.Count;
-                rows.AddAt(rowCount, dataItem1);
-                dataItem1.CssClass = "gg_FilterRow";
-                dataItem1.Attributes.Add("filterRow", "true");
+                rows.AddAt(rowCount, gridItem);
+                gridItem.CssClass = "gg_FilterRow";
+                gridItem.Attributes.Add("filterRow", "true");
             }
-            return dataItem1;
+            return gridItem;
         }
 
         //on click this function is fired
@@ -526,9 +526,9 @@ namespace CustomControls
                 Type rowDataType = source.GetType().GetProperty(_detailsDataSourcePath).PropertyType;
                 Object rowData = source.GetType().GetProperty(_detailsDataSourcePath).GetValue(source);
 
-                IEnumerable GenericedRowData = rowData as IEnumerable;
+                IEnumerable rowDataItems = rowData as IEnumerable;
                 //We have an enumerable not one object
-                if (GenericedRowData != null)
+                if (rowDataItems != null)
                 {
                     var titleRow = new TableRow();
                     titleRow.CssClass = "gg_detailTableRow";
@@ -541,14 +541,14 @@ namespace CustomControls
 
                     table.Rows.Add(titleRow);
 
-                    foreach (var item in GenericedRowData)
+                    foreach (var item in rowDataItems)
                     {
                         TableRow dataRow = new TableRow();
-                        foreach (var tdd in _detailFields)
+                        foreach (var field in _detailFields)
                         {
                             var td = new TableCell();
-                            Object OdataItem = item.GetType().GetProperty(tdd.DataField).GetValue(item);
-                            td.Text = HttpUtility.HtmlEncode(Convert.ToString(OdataItem));
+                            Object fieldValue = item.GetType().GetProperty(field.DataField).GetValue(item);
+                            td.Text = HttpUtility.HtmlEncode(Convert.ToString(fieldValue));
                             dataRow.Cells.Add(td);
                         }
 
@@ -564,10 +564,10 @@ namespace CustomControls
                         var tdTitle = new TableCell();
                         tdTitle.Text = item.HeaderText != null ? item.HeaderText : item.DataField;
                         
-                        Object OdataItem = rowData.GetType().GetProperty(item.DataField).GetValue(rowData);
+                        Object fieldValue = rowData.GetType().GetProperty(item.DataField).GetValue(rowData);
                         
                         var tdData = new TableCell();
-                        tdData.Text = HttpUtility.HtmlEncode(Convert.ToString(OdataItem));
+                        tdData.Text = HttpUtility.HtmlEncode(Convert.ToString(fieldValue));
 
                         titleRow.Cells.Add(tdTitle);
                         titleRow.Cells.Add(tdData);
@@ -591,9 +591,9 @@ namespace CustomControls
         private void SetDataSourceObject()
         {
             var src = this.DataSource;
-            Type G = typeof(System.Collections.Generic.List<>);
-            string t = src.GetType().UnderlyingSystemType.GenericTypeArguments.First().AssemblyQualifiedName;
-            Type listType = G.MakeGenericType(Type.GetType(t));
+            Type listDefinition = typeof(System.Collections.Generic.List<>);
+            string itemTypeName = src.GetType().UnderlyingSystemType.GenericTypeArguments.First().AssemblyQualifiedName;
+            Type listType = listDefinition.MakeGenericType(Type.GetType(itemTypeName));
 
             _genericDataSource = Activator.CreateInstance(listType);
             IList ltSource = (IList)src;
@@ -601,7 +601,7 @@ namespace CustomControls
             {
                 _genericDataSource.GetType().GetMethod("Add").Invoke(_genericDataSource, new object[] { item });
             }
-            _genericParamObject = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(Type.GetType(t)); // only its type is used
+            _genericParamObject = System.Runtime.Serialization.FormatterServices.GetUninitializedObject(Type.GetType(itemTypeName)); // only its type is used
         }
 
         private void ApplyFilter()
